@@ -21,7 +21,7 @@ namespace ChangeBalances
 
         public ChangeBalanceInfo GetInit(int agreement_id)
         {
-            return _changeBalancesQueryAble.ByAgreement(agreement_id).ByType((int) ChangeBalanceTypeCode.StartBalance).FirstOrDefault();
+            return _changeBalancesQueryAble.ByAgreement(agreement_id).ByType((int) ChangeBalanceTypeCode.Init).FirstOrDefault();
         } 
 
         public virtual IEnumerable<ChangeBalanceInfo> NotCompensations(ChangeBalanceInfo tempChangeBalance)

@@ -7,11 +7,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Security.Cryptography;
-using AgreementsRepository;
-using IncomeLib.DAL.Repository;
 using LinqExtIn;
 using NLog;
-using Delivery;
 using ChangeBalances;
 using System.Configuration;
 
@@ -112,14 +109,13 @@ namespace ChangeBalances
       {
          string path = ConfigurationManager.AppSettings["ChangeBalanceFolder"];
 
-         // DateTime.Now is read twice, so just after midnight the folder date and the file time
-         // stamp can disagree.
-         string date = DateTime.Now.ToString("yyyy-MM-dd");
+         DateTime now = DateTime.Now;
+         string date = now.ToString("yyyy-MM-dd");
          // Files are grouped into one folder per day, for example
          // ChangeBalanceFolder\2024-05-01\17__2024-05-01_13-45-09.xml. Two calls in the same
          // second for one agreement return the same name.
          string folder = string.Format("{0}\\{1}", path, date);
-         string time = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
+         string time = now.ToString("yyyy-MM-dd_HH-mm-ss");
          if (!Directory.Exists(folder))
          {
             Directory.CreateDirectory(folder);

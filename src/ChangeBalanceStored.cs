@@ -62,7 +62,7 @@ namespace ChangeBalances
                         {
                             agreement_id = (int)sqlDataReader["agreement_id"],
                             changeSum = (decimal)sqlDataReader["changeSum"],
-                            StartChangeBalance = (int)sqlDataReader["ChangeBalanceType"] == (int)ChangeBalanceTypeCode.Debit ? (decimal)sqlDataReader["changeSum"] : 0,
+                            StartChangeBalance = (int)sqlDataReader["ChangeBalanceType"] == (int)ChangeBalanceTypeCode.Delivery ? (decimal)sqlDataReader["changeSum"] : 0,
                             changeBalanceType_id = (int)sqlDataReader["ChangeBalanceType"],
                             balance = (decimal)sqlDataReader["balance"],
                             date = (DateTime)sqlDataReader["date"],

@@ -8,13 +8,13 @@ namespace ChangeBalances
     /// </summary>
     public static class ChangeBalanceTypeString
     {
-        public static readonly Dictionary<int, string> ChangeBalanceTypeCodeToString = new Dictionary<int, string>{{(int)ChangeBalanceTypeCode.Debit, "D"},
+        public static readonly Dictionary<int, string> ChangeBalanceTypeCodeToString = new Dictionary<int, string>{{(int)ChangeBalanceTypeCode.Delivery, "D"},
                                                                 {(int)ChangeBalanceTypeCode.Payment, "P"},
-                                                                {(int)ChangeBalanceTypeCode.PaymentOther, "PO"},
+                                                                {(int)ChangeBalanceTypeCode.PaymentOrder, "PO"},
                                                                 {(int)ChangeBalanceTypeCode.Return, "R"},
-                                                                {(int)ChangeBalanceTypeCode.DebitCorrection, "DC"},
-                                                                {(int)ChangeBalanceTypeCode.StartBalance, "I"},
-                                                                {(int)ChangeBalanceTypeCode.PaymentOtherBefore, "POO"},
+                                                                {(int)ChangeBalanceTypeCode.DebitoreCorrect, "DC"},
+                                                                {(int)ChangeBalanceTypeCode.Init, "I"},
+                                                                {(int)ChangeBalanceTypeCode.PaymentOrderOutcome, "POO"},
                                                                 };
     }
 }

@@ -83,7 +83,7 @@ namespace ChangeBalances
                                                                                             {
                                                                                                 entity_guid = null,
                                                                                                 entityType_id = null,
-                                                                                                changeBalanceType_id = (int)ChangeBalanceTypeCode.StartBalance,
+                                                                                                changeBalanceType_id = (int)ChangeBalanceTypeCode.Init,
                                                                                                 agreement_id = tempChangeBalance.agreement_id,
                                                                                                 entityKey = "000",
                                                                                                 dateCompensation = MaxDateCompensation,
