@@ -114,13 +114,13 @@ namespace ChangeBalances
          // Files are grouped into one folder per day, for example
          // ChangeBalanceFolder\2024-05-01\17__2024-05-01_13-45-09.xml. Two calls in the same
          // second for one agreement return the same name.
-         string folder = string.Format("{0}\\{1}", path, date);
+         string folder = Path.Combine(path, date);
          string time = now.ToString("yyyy-MM-dd_HH-mm-ss");
          if (!Directory.Exists(folder))
          {
             Directory.CreateDirectory(folder);
          }
-         return string.Format("{0}\\{1}__{2}.xml",folder, agreement_id, time);
+         return Path.Combine(folder, string.Format("{0}__{1}.xml", agreement_id, time));
       }
 
       public static void InsertDataWithBulkCopy(DataTable csvFileData, string connectionString, string destinationTableName)
