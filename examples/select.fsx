@@ -1,3 +1,4 @@
+// Reads tables of the SQL Server stand-in back: dotnet fsi examples/select.fsx <table>...
 #r "nuget: System.Data.SqlClient, 4.8.6"
 open System.Data.SqlClient
 let c = new SqlConnection("Data Source=127.0.0.1,14333;User ID=sa;Password=stand-in")
