@@ -64,7 +64,7 @@ namespace SqlServerStandIn
                         column.Scale = parts.Groups[4].Success ? byte.Parse(parts.Groups[4].Value) : (byte)0;
                     }
                     if (column.Type == "nvarchar" && parts.Groups[3].Success)
-                        column.Length = parts.Groups[3].Value.ToLowerInvariant() == "max" ? 0x7FFF : int.Parse(parts.Groups[3].Value);
+                        column.Length = int.Parse(parts.Groups[3].Value);
                     table.Columns.Add(column);
                 }
                 database._tables[table.Name] = table;

@@ -97,7 +97,7 @@ namespace SqlServerStandIn
                                     WriteError(writer, "Unsupported message type " + type, 0xFD);
                             }
                         }
-                        WriteMessage(stream, type == PreLogin ? PreLogin : Reply, reply.ToArray());
+                        WriteMessage(stream, reply.ToArray());
                     }
                 }
                 catch (EndOfStreamException)
@@ -115,35 +115,28 @@ namespace SqlServerStandIn
             byte[] header = new byte[8];
             do
             {
-                ReadExactly(stream, header);
+                stream.ReadExactly(header);
                 type = header[0];
                 byte[] body = new byte[(header[2] << 8 | header[3]) - 8];
-                ReadExactly(stream, body);
+                stream.ReadExactly(body);
                 message.Write(body, 0, body.Length);
             } while ((header[1] & 1) == 0);
             return message.ToArray();
         }
 
-        private static void ReadExactly(Stream stream, byte[] buffer)
-        {
-            for (int read = 0, n; read < buffer.Length; read += n)
-                if ((n = stream.Read(buffer, read, buffer.Length - read)) == 0)
-                    throw new EndOfStreamException();
-        }
-
-        private static void WriteMessage(Stream stream, byte type, byte[] message)
+        private static void WriteMessage(Stream stream, byte[] message)
         {
             const int size = 4096 - 8;
             byte packet = 1;
-            for (int offset = 0; offset < message.Length || offset == 0; offset += size)
+            int offset = 0;
+            do
             {
                 int length = Math.Min(size, message.Length - offset);
-                bool last = offset + length >= message.Length;
-                stream.Write(new byte[] { type, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, packet++, 0 }, 0, 8);
+                bool last = offset + length == message.Length;
+                stream.Write(new byte[] { Reply, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, packet++, 0 }, 0, 8);
                 stream.Write(message, offset, length);
-                if (last)
-                    break;
-            }
+                offset += length;
+            } while (offset < message.Length);
             stream.Flush();
         }
 
@@ -407,16 +400,6 @@ namespace SqlServerStandIn
         {
             if (column.Type == "nvarchar")
             {
-                if (column.Length == 0x7FFF)
-                {
-                    // nvarchar(max) travels in chunks: the total length, then each chunk's length.
-                    if (reader.ReadUInt64() == ulong.MaxValue)
-                        return null;
-                    var text = new StringBuilder();
-                    for (int chunk; (chunk = reader.ReadInt32()) != 0;)
-                        text.Append(reader.ReadChars(chunk / 2));
-                    return text.ToString();
-                }
                 int size = reader.ReadUInt16();
                 return size == 0xFFFF ? null : new string(reader.ReadChars(size / 2));
             }
@@ -425,7 +408,7 @@ namespace SqlServerStandIn
                 return null;
             switch (column.Type)
             {
-                case "int": return length == 4 ? reader.ReadInt32() : (int)new BigInteger(reader.ReadBytes(length));
+                case "int": return reader.ReadInt32();
                 case "bit": return reader.ReadByte() != 0;
                 case "uniqueidentifier": return new Guid(reader.ReadBytes(16));
                 case "datetime":
