@@ -133,6 +133,7 @@ namespace ChangeBalances.Tests
             Assert.Equal(new[] { -50m, 50m, -100m, -50m, 50m }, rows.Select(el => (decimal)el["changeSum"]));
             Assert.Equal(new[] { -50m, 0m, -100m, -50m, -50m }, rows.Select(el => (decimal)el["deliveryBalance"]));
             Assert.Equal(new[] { delivery2, delivery2, delivery1, delivery2, delivery1 }, rows.Select(el => (Guid)el["entity_guid"]));
+            Assert.Equal(new[] { -150m, -100m }, rows.Take(2).Select(el => (decimal)el["balance"]));
             Assert.Equal(true, Select("ent_Agreement", "id", 202).Single()["isRealDocAccounting"]);
         }
 
