@@ -190,8 +190,10 @@ namespace SqlServerStandIn
                 case "dsh_ModifedableBalancesByDate":
                     return Balances("ent_ChangeBalance", parameters, (date, byDate) => date < byDate, "changeBalanceType_id AS ChangeBalanceType", "id AS isNew");
             }
+            object agreementId;
+            parameters.TryGetValue("@agreement_id", out agreementId);
             var agreements = Table("ent_Agreement");
-            var agreement = agreements.Rows.FirstOrDefault(el => Equals(el[agreements.Ordinal("id")], parameters["@agreement_id"]));
+            var agreement = agreements.Rows.FirstOrDefault(el => Equals(el[agreements.Ordinal("id")], agreementId));
             if (procedure.Contains("@parentHolding_id"))
             {
                 // The agreement's own flag, or for a contact in a holding the first agreement of the

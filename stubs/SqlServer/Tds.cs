@@ -2,6 +2,7 @@
 // the TDS 7.4 side of it, without encryption, as System.Data.SqlClient speaks it. Only what this
 // project sends is understood; Database answers the statements.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -241,7 +242,7 @@ namespace SqlServerStandIn
                 int nameLength = reader.ReadUInt16();
                 string procedure = nameLength == 0xFFFF ? (reader.ReadUInt16() == 10 ? "sp_executesql" : "?") : new string(reader.ReadChars(nameLength));
                 reader.ReadUInt16();
-                var parameters = new System.Collections.Generic.Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 string statement = null;
                 while (reader.BaseStream.Position < reader.BaseStream.Length)
                 {
@@ -279,7 +280,7 @@ namespace SqlServerStandIn
                     column.Name = new string(reader.ReadChars(reader.ReadByte()));
                     columns[i] = column;
                 }
-                var rows = new System.Collections.Generic.List<object[]>();
+                var rows = new List<object[]>();
                 while (reader.ReadByte() == 0xD1)
                 {
                     var row = new object[columns.Length];
