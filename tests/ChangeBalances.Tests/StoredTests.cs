@@ -160,6 +160,15 @@ namespace ChangeBalances.Tests
         }
 
         [Fact]
+        public void StoredValuesParseNullsAndRejectBadGuids()
+        {
+            Assert.Null(ChangeBalanceStored.ParseInt(DBNull.Value));
+            Assert.Null(ChangeBalanceStored.ParseGuidNullable(""));
+            var error = Assert.Throws<Exception>(() => ChangeBalanceStored.ParseGuidNullable("not-a-guid"));
+            Assert.Contains("not-a-guid", error.Message);
+        }
+
+        [Fact]
         public void BulkCopyLoadsPropertiesAndStopsOnMissingColumn()
         {
             var helper = new SqlBulkCopyHelper(ConnectionString);
