@@ -306,6 +306,8 @@ namespace SqlServerStandIn
                 foreach (var column in result.Columns)
                 {
                     writer.Write(0);
+                    // Every column is flagged nullable: SqlClient reads a column that is not as the
+                    // fixed-length type, without the length byte that these types carry.
                     writer.Write((ushort)(column.Identity ? 0x11 : 0x09));
                     WriteTypeInfo(writer, column);
                     writer.Write((byte)column.Name.Length);
