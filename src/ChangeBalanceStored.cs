@@ -239,7 +239,7 @@ namespace ChangeBalances
         }
 
         /// <summary>
-        /// Inserts only the new rows. On failure it logs and returns without clearing, so the list
+        /// Inserts only the new rows. On failure it logs and rethrows without clearing, so the list
         /// stays as it was.
         /// </summary>
         public void Save()
@@ -259,7 +259,7 @@ namespace ChangeBalances
             catch (Exception exception)
             {
                 logger.Error(string.Format("Ошибка при записи данных пересчета баланса по договору {0}. Ошибка: {1}", _agreement_id, exception));
-                return;
+                throw;
             }
             _changeBalances.Clear();
         }

@@ -180,9 +180,10 @@ namespace ChangeBalances
                 {
                     break;
                 }
-                // A positive change can only settle records that are still negative; the first
-                // non-negative one stops the pass.
-                if (sumAdd > 0 && compensationChB.deliveryBalance >= 0)
+                // A positive change can only settle records that are still negative, and a negative
+                // change records that are positive or at zero with a start change to fall back to;
+                // the first other one stops the pass.
+                if (sumAdd > 0 && compensationChB.deliveryBalance >= 0 || sumAdd < 0 && (compensationChB.deliveryBalance < 0 || compensationChB.deliveryBalance == 0 && compensationChB.StartChangeBalance == 0))
                 {
                     break;
                 }

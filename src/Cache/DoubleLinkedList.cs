@@ -114,7 +114,7 @@ namespace ChangeBalances.Cache
 
         public bool HasNext(Node<T> firstNotCompensation)
         {
-            return firstNotCompensation.next == _head;
+            return firstNotCompensation.next != _head;
         }
 
         public bool MovePrev(ref Node<T> firstNotCompensation)
@@ -125,7 +125,7 @@ namespace ChangeBalances.Cache
 
         public bool HasPrev(Node<T> firstNotCompensation)
         {
-            return firstNotCompensation.prev == _head;;
+            return firstNotCompensation.prev != _head;
         }
 
         public bool IsHead (Node<T> node)

@@ -68,7 +68,7 @@ namespace ChangeBalances.Tests
 
             var b = list.PushTop("b");
             var d = list.PushTop("d");
-            list.InsertBefore("a", b);
+            var a = list.InsertBefore("a", b);
             var c = list.InsertBefore("c", d);
             Assert.Equal("a", list.FirstValue());
             Assert.Equal("abcd", string.Concat(list));
@@ -76,6 +76,11 @@ namespace ChangeBalances.Tests
             for (var e = list.GetReverseEnumerator(); e.MoveNext();)
                 reverse.Add(e.Current);
             Assert.Equal("dcba", string.Concat(reverse));
+
+            Assert.True(list.HasNext(c));
+            Assert.False(list.HasNext(d));
+            Assert.True(list.HasPrev(b));
+            Assert.False(list.HasPrev(a));
 
             var cursor = c;
             Assert.True(list.MoveNext(ref cursor));

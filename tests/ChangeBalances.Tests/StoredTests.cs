@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using SqlServerStandIn;
 using Xunit;
 
@@ -105,6 +106,27 @@ namespace ChangeBalances.Tests
         }
 
         [Fact]
+        public void FailedSaveFailsTheRecalculation()
+        {
+            AddAgreement(208, false);
+            // A file where the day's XML folder belongs stops the XML write, and with it the save.
+            string folder = Path.Combine("ChangeBalanceXml", DateTime.Now.ToString("yyyy-MM-dd"));
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Directory.CreateDirectory("ChangeBalanceXml");
+            File.WriteAllText(folder, "");
+            try
+            {
+                Assert.Throws<IOException>(() => Recalculate(208, Change(208, 1, ChangeBalanceTypeCode.Delivery, -100, Guid.NewGuid(), "D1")));
+            }
+            finally
+            {
+                File.Delete(folder);
+            }
+            Assert.Empty(Select("ent_ChangeBalance", "agreement_id", 208));
+        }
+
+        [Fact]
         public void LaterRecalculationContinuesFromSavedRows()
         {
             AddAgreement(205, false);
@@ -135,6 +157,28 @@ namespace ChangeBalances.Tests
             Assert.Equal(new[] { delivery2, delivery2, delivery1, delivery2, delivery1 }, rows.Select(el => (Guid)el["entity_guid"]));
             Assert.Equal(new[] { -150m, -100m }, rows.Take(2).Select(el => (decimal)el["balance"]));
             Assert.Equal(true, Select("ent_Agreement", "id", 202).Single()["isRealDocAccounting"]);
+        }
+
+        [Fact]
+        public void DocumentSecondPassSettlesNoDeliveryWithADelivery()
+        {
+            Guid delivery1 = Guid.NewGuid(), delivery2 = Guid.NewGuid();
+            AddAgreement(206, true);
+            var rows = Recalculate(206,
+                Change(206, 1, ChangeBalanceTypeCode.Payment, 10, delivery2, "P1"),
+                Change(206, 2, ChangeBalanceTypeCode.Delivery, -20, delivery1, "D1"),
+                Change(206, 3, ChangeBalanceTypeCode.Delivery, -40, delivery2, "D2"));
+            Assert.Equal(new[] { -20m }, rows.Where(el => (Guid)el["entity_guid"] == delivery1).Select(el => (decimal)el["changeSum"]));
+
+            // The settled payment left at zero has no start change to fall back to, so the
+            // delivery stays open instead of settling it over and over.
+            AddAgreement(207, true);
+            var run = Task.Run(() => Recalculate(207,
+                Change(207, 1, ChangeBalanceTypeCode.Payment, 10, delivery1, "P1"),
+                Change(207, 2, ChangeBalanceTypeCode.DebitoreCorrect, -10, delivery2, "R1"),
+                Change(207, 3, ChangeBalanceTypeCode.Delivery, -40, delivery1, "D1")));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(-40m, run.Result.Last()["deliveryBalance"]);
         }
 
         [Fact]
