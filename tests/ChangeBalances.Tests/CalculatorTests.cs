@@ -6,7 +6,7 @@ using Xunit;
 namespace ChangeBalances.Tests
 {
     /// <summary>
-    /// J3: DebitoreCalculator.BalanceChange over a ChangeBalanceDbRepository wrapped by a caching
+    /// DebitoreCalculator.BalanceChange over a ChangeBalanceDbRepository wrapped by a caching
     /// repository, as Recalculate joins them.
     /// </summary>
     public class CalculatorTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace ChangeBalances.Tests
 {
     /// <summary>
-    /// J5, J6 and J7: the query helpers, the type codes and the list the caches walk.
+    /// The query helpers, the type codes and the list the caches walk.
     /// </summary>
     public class QueryTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace ChangeBalances.Tests
 {
     /// <summary>
-    /// J1, J2 and J4 against the SQL Server stand-in, started here on the port of App.config.
+    /// Recalculate and the stored procedures against the SQL Server stand-in, started here on the port of App.config.
     /// Each test works on agreements of its own.
     /// </summary>
     public class StoredTests
