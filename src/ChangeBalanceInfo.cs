@@ -23,11 +23,11 @@ namespace ChangeBalances
 
         public string entityKey { get; set; }
 
-        private decimal _chBl;
+        private decimal _deliveryBalance;
         public decimal deliveryBalance
         {
-            get { return _chBl; }
-            set { _chBl = value; }
+            get { return _deliveryBalance; }
+            set { _deliveryBalance = value; }
         }
 
         public int? entityType_id { get; set; }
