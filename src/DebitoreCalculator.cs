@@ -173,7 +173,7 @@ namespace ChangeBalances
 
 
             var balance = lastChange == null ? 0 : lastChange.balance;
-            bool firstFistAdd = false;
+            bool anyCompensated = false;
             foreach (var compensationChB in beforeBalances)
             {
                 if (sumAdd == 0)
@@ -187,7 +187,7 @@ namespace ChangeBalances
                 {
                     break;
                 }
-                firstFistAdd = true;
+                anyCompensated = true;
                 var newChangeBalance = AddByNegativeChangeSum(tempChangeBalance, compensationChB, sumAdd, balance, _cbRepository, isDocumentAccounting);
                 sumAdd -= newChangeBalance.changeSum;
                 balance = newChangeBalance.balance;
@@ -199,7 +199,7 @@ namespace ChangeBalances
                 decimal deliveryBalance = 0;
                 // When nothing was compensated, the remainder continues the delivery balance of
                 // the latest record with the same guid.
-                if (!firstFistAdd)
+                if (!anyCompensated)
                 {
                     var beforeDelivery = _cbRepository.LastByGuid(tempChangeBalance.entity_guid);
                     if (beforeDelivery != null)
