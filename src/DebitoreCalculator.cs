@@ -276,7 +276,7 @@ namespace ChangeBalances
      
             logger.Info("Учет по документам ?? = " + isDocumentAccounting);
  
-            IChangeBalanceDBRepository cbRepository = !isDocumentAccounting ? (IChangeBalanceDBRepository)(new Cache.ChangeBalanceRepositoryWithCache(initBalanceChange, isDocumentAccounting, initChangeBalances)) : (new Cache.ChangeBalanceRepositoryWithCacheDocAccounting(initBalanceChange, isDocumentAccounting, initChangeBalances));
+            IChangeBalanceDBRepository cbRepository = !isDocumentAccounting ? new Cache.ChangeBalanceRepositoryWithCache(initBalanceChange, isDocumentAccounting, initChangeBalances) : new Cache.ChangeBalanceRepositoryWithCacheDocAccounting(initBalanceChange, isDocumentAccounting, initChangeBalances);
             var debitoreCalculator = new DebitoreCalculator(cbRepository);
             // The query date is one day before minDate, in line with the start balance row that is
             // dated one day before the change it opens.
