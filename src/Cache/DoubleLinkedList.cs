@@ -17,9 +17,9 @@ namespace ChangeBalances.Cache
         }
 
 
-        public Node<T> PushTop (T title)
+        public Node<T> PushTop (T value)
         {
-            var link = new Node<T> (title);
+            var link = new Node<T> (value);
             this.PushTop (link);
             return link;
         }
@@ -61,7 +61,7 @@ namespace ChangeBalances.Cache
 
         public Node<T> Splice (Node<T> node)
         {
-            // Исключает внутренний элемент из списка~
+            // Исключает внутренний элемент из списка
             node.prev.next = node.next;
             node.next.prev = node.prev;
             // A removed node is left with null links, so walking from it afterwards throws.
@@ -106,26 +106,26 @@ namespace ChangeBalances.Cache
         /// Returns false when the walk lands on the sentinel. The ref node is still moved there, so
         /// callers must check the result before reading value.
         /// </summary>
-        public bool MoveNext (ref Node<T> firstNotCompensation)
+        public bool MoveNext (ref Node<T> node)
         {
-            firstNotCompensation = firstNotCompensation.next;
-            return !IsHead (firstNotCompensation);
+            node = node.next;
+            return !IsHead (node);
         }
 
-        public bool HasNext(Node<T> firstNotCompensation)
+        public bool HasNext(Node<T> node)
         {
-            return firstNotCompensation.next != _head;
+            return node.next != _head;
         }
 
-        public bool MovePrev(ref Node<T> firstNotCompensation)
+        public bool MovePrev(ref Node<T> node)
         {
-            firstNotCompensation = firstNotCompensation.prev;
-            return !IsHead(firstNotCompensation);
+            node = node.prev;
+            return !IsHead(node);
         }
 
-        public bool HasPrev(Node<T> firstNotCompensation)
+        public bool HasPrev(Node<T> node)
         {
-            return firstNotCompensation.prev != _head;
+            return node.prev != _head;
         }
 
         public bool IsHead (Node<T> node)
@@ -136,9 +136,9 @@ namespace ChangeBalances.Cache
 
     public class Node<T>
     {
-        public Node (T title)
+        public Node (T value)
         {
-            this.value = title;
+            this.value = value;
             // A new node links to itself until it is inserted.
             this.next = this.prev = this;
         }
