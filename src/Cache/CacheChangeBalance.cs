@@ -70,8 +70,7 @@ namespace ChangeBalances.Cache
                 // only as lastAdded.
                 if (newChangeBalance.IsCompensationChBalance && newChangeBalance.IsFullCompensation (top.startChangeSum))
                 {
-                    var noteNotCompensated = MoveToNotCompensated ();
-                    if (!noteNotCompensated)
+                    if (!MoveToNotCompensated ())
                         return;
                 }
 
