@@ -92,14 +92,14 @@ namespace ChangeBalances.Cache
                     IsDocumentAccounting
                 ));
             }
-            CacheChangeBalance cachechangeBalance;
+            CacheChangeBalance cacheChangeBalance;
             // A document with no cached changes has nothing to offset.
-            if (!_cache.TryGetValue (changeBalance.entity_guid.Value, out cachechangeBalance))
+            if (!_cache.TryGetValue (changeBalance.entity_guid.Value, out cacheChangeBalance))
                 yield break;
 
             while (true)
             {
-                var changeBalanceItem = cachechangeBalance.NextNotCompensation(changeBalance);
+                var changeBalanceItem = cacheChangeBalance.NextNotCompensation(changeBalance);
                 if (changeBalanceItem == null)
                     break;
                 yield return changeBalanceItem;
