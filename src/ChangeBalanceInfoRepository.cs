@@ -93,10 +93,10 @@ namespace ChangeBalances
       /// Every public instance property except "id" becomes a column, so the destination table
       /// needs a column with each of those names.
       /// </summary>
-      public void Run<T>(IEnumerable<T> _listDeliveryDetails, string destinationTableName)
+      public void Run<T>(IEnumerable<T> items, string destinationTableName)
       {        
-         string[] arproperty_names = GetProperties<T>();
-         InsertDataWithBulkCopy(GetDataTable(_listDeliveryDetails, arproperty_names), _connectionString, destinationTableName);  
+         string[] propertyNames = GetProperties<T>();
+         InsertDataWithBulkCopy(GetDataTable(items, propertyNames), _connectionString, destinationTableName);  
       }
 
       public void RunFromDataTable(DataTable dataTable, string destinationTableName)
@@ -123,7 +123,7 @@ namespace ChangeBalances
          return Path.Combine(folder, string.Format("{0}__{1}.xml", agreement_id, time));
       }
 
-      public static void InsertDataWithBulkCopy(DataTable csvFileData, string connectionString, string destinationTableName)
+      public static void InsertDataWithBulkCopy(DataTable dataTable, string connectionString, string destinationTableName)
       {
          using (SqlConnection dbConnection = new SqlConnection(connectionString))
          {
@@ -134,11 +134,11 @@ namespace ChangeBalances
 
                // Columns are mapped by name, not by position, so the table's column order does not
                // have to match the destination.
-               foreach (DataColumn dt in csvFileData.Columns)
+               foreach (DataColumn column in dataTable.Columns)
                {
-                  s.ColumnMappings.Add(dt.ColumnName, dt.ColumnName);
+                  s.ColumnMappings.Add(column.ColumnName, column.ColumnName);
                }
-               s.WriteToServer(csvFileData);
+               s.WriteToServer(dataTable);
             }
          }
       }
@@ -197,7 +197,7 @@ namespace ChangeBalances
          }
       }
 
-      private static void AddColumsToDataTable(IEnumerable<PropertyInfo> propertyes, DataTable csvData)
+      private static void AddColumsToDataTable(IEnumerable<PropertyInfo> propertyes, DataTable dataTable)
       {
          foreach (PropertyInfo propertyInfo in propertyes)
          {
@@ -212,7 +212,7 @@ namespace ChangeBalances
             {
                col.DataType = typeof(byte[]);
             }
-            csvData.Columns.Add(col);
+            dataTable.Columns.Add(col);
          }
       }
 
