@@ -214,7 +214,7 @@ namespace ChangeBalances
         /// <summary>
         /// Добавляет измение 
         /// </summary>
-        private ChangeBalanceInfo AddByNegativeChangeSum(ChangeBalanceInfo tempChb, ChangeBalanceInfo compensationChB, decimal sumAdd, decimal balance, IChangeBalanceDBRepository _cbRepository, bool isDocumentAccounting)
+        private ChangeBalanceInfo AddByNegativeChangeSum(ChangeBalanceInfo tempChb, ChangeBalanceInfo compensationChB, decimal sumAdd, decimal balance, IChangeBalanceDBRepository cbRepository, bool isDocumentAccounting)
         {
             // Closes the matched record on this change's date, whether or not it is fully settled.
             if (compensationChB.dateCompensation == MaxDateCompensation)
@@ -254,7 +254,7 @@ namespace ChangeBalances
                 DebitoreDocumentDate = compensationChB.DebitoreDocumentDate,
                 DebitoreDocumentKey = tempChb.entityKey
             };
-            _cbRepository.Add(newChangeBalance);
+            cbRepository.Add(newChangeBalance);
             return newChangeBalance;
         }
 
