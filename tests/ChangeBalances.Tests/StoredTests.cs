@@ -11,8 +11,8 @@ using Xunit;
 namespace ChangeBalances.Tests
 {
     /// <summary>
-    /// Recalculate and the stored procedures against the SQL Server stand-in, started here on the port of App.config.
-    /// Each test works on agreements of its own.
+    /// Recalculate and the stored procedures against the SQL Server stand-in, started here on the
+    /// port of App.config. Each test works on agreements of its own.
     /// </summary>
     public class StoredTests
     {
